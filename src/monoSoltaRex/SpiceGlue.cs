@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using WindowsInput;
-using WindowsInput.Native;
 
 namespace monoSoltaRex
 {
@@ -28,6 +26,17 @@ namespace monoSoltaRex
 		/// </summary>
 		[DllImport(GLUE_LIB, CallingConvention = CallingConvention.Cdecl)]
 		static unsafe extern short SpiceGlibGlue_Connect(byte* h, byte* p, byte* tp, byte* ws, byte* pw, byte* cf, byte* cs, int sound);
+
+		/// <summary>
+		/// Starts the connection; 0 when it has started. Null or empty strings are not used.
+		/// </summary>
+		public static unsafe short Connect(string host, string port, string tlsPort, string wsPort, string password, string caFile, string certSubject, bool sound) {
+			fixed (byte* h = toUTF8NullTerminatedBytes(host), p = toUTF8NullTerminatedBytes(port), tp = toUTF8NullTerminatedBytes(tlsPort),
+				ws = toUTF8NullTerminatedBytes(wsPort), pw = toUTF8NullTerminatedBytes(password), cf = toUTF8NullTerminatedBytes(caFile),
+				cs = toUTF8NullTerminatedBytes(certSubject)) {
+				return SpiceGlibGlue_Connect(h, p, tp, ws, pw, cf, cs, sound ? 1 : 0);
+			}
+		}
 
 		[DllImport(GLUE_LIB, CallingConvention = CallingConvention.Cdecl)]
 		public static extern void SpiceGlibGlue_Disconnect();

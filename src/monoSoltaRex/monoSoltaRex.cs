@@ -108,10 +108,17 @@ namespace monoSoltaRex {
             {
                 Program.log.WarnFormat("monoSoltaRex(): Could not initialize GraphicsDevice with Hardware acceleration (graphics card or driver are not capable). Using software renderer. This can result in poor performance.");
                 // Must be set before the GraphicsDeviceManager is created below, or the hardware
-                // driver would still be picked. A second failure here is not caught and ends
-                // construction.
+                // driver would still be picked. A second failure is only logged: the real device
+                // is made later by the GraphicsDeviceManager.
                 GraphicsAdapter.UseDriverType = GraphicsAdapter.DriverType.FastSoftware;
-                GraphicsDevice testDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, GraphicsProfile.Reach, new PresentationParameters());
+                try
+                {
+                    GraphicsDevice testDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, GraphicsProfile.Reach, new PresentationParameters());
+                }
+                catch (Exception ex2)
+                {
+                    Program.log.DebugFormat("monoSoltaRex(): software renderer probe failed: {0}", ex2.Message);
+                }
             }
 			// All screens take this Game in their constructors, so the manager and content root
 			// are set up first.
@@ -130,8 +137,9 @@ namespace monoSoltaRex {
 
             // Static SystemEvents handler, never detached in this class; it holds a reference to
             // this object for the life of the process. The event is raised on a system thread, so
-            // isLocalSessionLocked is written off the game thread.
-            SystemEvents.SessionSwitch += new SessionSwitchEventHandler(HandleSystemEvents_SessionSwitch);
+            // isLocalSessionLocked is written off the game thread. It exists on Windows only.
+            if (OperatingSystem.IsWindows())
+                SystemEvents.SessionSwitch += new SessionSwitchEventHandler(HandleSystemEvents_SessionSwitch);
         }
 
         /// <summary>
@@ -380,9 +388,6 @@ namespace monoSoltaRex {
         //When closing the window
         protected override void EndRun() {
             Program.log.DebugFormat("monoSoltaRex.EndRun()");
-            // Entering closed asks the application to exit and may end the process through
-            // Environment.Exit before the save below runs.
-            goToScreenState(ScreenState.closed);
             try {
                 // A failed save is logged and ignored so shutdown goes on.
                 Global.SaveConfigToFile();
@@ -390,6 +395,9 @@ namespace monoSoltaRex {
             catch (Exception ex) {
                 Program.log.Error(ex);
             }
+            // Entering closed asks the application to exit and may end the process through
+            // Environment.Exit, so the settings are saved first.
+            goToScreenState(ScreenState.closed);
         }
 
         /// <summary>
