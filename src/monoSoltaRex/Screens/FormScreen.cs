@@ -135,34 +135,10 @@ namespace monoSoltaRex.Screens {
 			if (!blue)
 				spriteBatch.Draw(monoSoltaRex.WhiteTex, new Rectangle(0, 0, screen.Width, 70), new Color(0, 70, 140));
 			spriteBatch.DrawString(monoSoltaRex.FontButton, title, new Vector2(30, 20), Color.White);
-			float y = drawWrapped(spriteBatch, monoSoltaRex.FontNotification, message, new Vector2(30, blue ? 120 : 85), screen.Width - 60, text);
-			drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, errorMessage, new Vector2(30, Math.Max(y, screen.Height - 140)), screen.Width - 60, Color.Red);
+			float y = WidgetsLayer.drawWrapped(spriteBatch, monoSoltaRex.FontNotification, message, new Vector2(30, blue ? 120 : 85), screen.Width - 60, text);
+			WidgetsLayer.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, errorMessage, new Vector2(30, Math.Max(y, screen.Height - 140)), screen.Width - 60, blue ? Color.Orange : Color.Red);
 			spriteBatch.DrawString(monoSoltaRex.FontBottomLine, "soltaRex " + Strings.version, new Vector2(10, screen.Height - 24), blue ? Color.LightGray : Color.Gray);
 			layer.Draw(spriteBatch, gameTime);
-		}
-
-		/// <summary>
-		/// Draws text broken into lines no wider than width; returns the y below it.
-		/// </summary>
-		public static float drawWrapped(SpriteBatch spriteBatch, SpriteFont font, string text, Vector2 at, int width, Color color) {
-			if (String.IsNullOrEmpty(text))
-				return at.Y;
-			foreach (string paragraph in text.Split('\n')) {
-				string line = "";
-				foreach (string word in paragraph.Split(' ')) {
-					string longer = line.Length == 0 ? word : line + " " + word;
-					if (line.Length > 0 && font.MeasureString(longer).X > width) {
-						spriteBatch.DrawString(font, line, at, color);
-						at.Y += font.LineSpacing;
-						line = word;
-					}
-					else
-						line = longer;
-				}
-				spriteBatch.DrawString(font, line, at, color);
-				at.Y += font.LineSpacing;
-			}
-			return at.Y;
 		}
 	}
 }

@@ -66,7 +66,7 @@ namespace monoSoltaRex.Screens {
 				add(c, 26);
 			}
 			if (printers == 0)
-				add(new Label(layer, Strings.msg_No_printer, Color.LightGray, monoSoltaRex.FontHelpText), 40);
+				add(new Label(layer, Strings.msg_No_printer, Color.LightGray, monoSoltaRex.FontHelpText), 58);
 			if (!viewer.restrictions.disableUSB) {
 				add(new Label(layer, "USB", Color.White, monoSoltaRex.FontButtonSmall), 24);
 				SpiceGlue.GetUsbDeviceList();
@@ -83,7 +83,7 @@ namespace monoSoltaRex.Screens {
 					add(c, 26);
 				}
 				if (devices == 0)
-					add(new Label(layer, Strings.msg_No_USB_Device, Color.LightGray, monoSoltaRex.FontHelpText), 40);
+					add(new Label(layer, Strings.msg_No_USB_Device, Color.LightGray, monoSoltaRex.FontHelpText), 58);
 			}
 			add(new Button(layer, "X", () => game.goToScreenState(monoSoltaRex.ScreenState.exiting)), 34);
 			if (focused >= 0 && focused < layer.widgets.Count && layer.widgets[focused].IsSelectable)
@@ -149,13 +149,13 @@ namespace monoSoltaRex.Screens {
 			layer.Draw(spriteBatch, gameTime);
 			float y = screen.Height - 70;
 			if (usbError != null)
-				FormScreen.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, usbError, new Vector2(20, y - 40), PanelWidth - 40, Color.Orange);
-			FormScreen.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, Strings.uihelp_return_to_desktop, new Vector2(20, y), PanelWidth - 40, Color.LightGray);
+				WidgetsLayer.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, usbError, new Vector2(20, y - 40), PanelWidth - 40, Color.Orange);
+			WidgetsLayer.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, Strings.uihelp_return_to_desktop, new Vector2(20, y), PanelWidth - 40, Color.LightGray);
 			if (pendingPowerEvent.HasValue) {
 				Rectangle box = new Rectangle(screen.Width / 2 - 250, screen.Height / 2 - 110, 500, 220);
 				WidgetsLayer.DrawBox(spriteBatch, box, Color.White, Color.RoyalBlue);
 				spriteBatch.DrawString(monoSoltaRex.FontButton, Strings.msg_please_confirm, new Vector2(box.X + 20, box.Y + 15), Color.Black);
-				FormScreen.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, confirmText, new Vector2(box.X + 20, box.Y + 60), box.Width - 40, Color.Black);
+				WidgetsLayer.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, confirmText, new Vector2(box.X + 20, box.Y + 60), box.Width - 40, Color.Black);
 				confirmLayer.widgets[0].rectangle = new Rectangle(box.X + 100, box.Bottom - 56, 120, 36);
 				confirmLayer.widgets[1].rectangle = new Rectangle(box.Right - 220, box.Bottom - 56, 120, 36);
 				confirmLayer.Draw(spriteBatch, gameTime);

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using monoSoltaRex.gui;
 using monoSoltaRex.Viewer;
 using Strings = global::monoSoltaRex.Resources.Strings;
 
@@ -37,6 +38,7 @@ namespace monoSoltaRex.Screens {
 		private readonly ConcurrentQueue<WindowsVKEvent> keyEvents = new ConcurrentQueue<WindowsVKEvent>();
 		private MouseState previousMouse;
 		private bool shiftDown;
+		private readonly System.Collections.Generic.HashSet<WindowsVirtualKey> hotKeysDown = new System.Collections.Generic.HashSet<WindowsVirtualKey>();
 		private int frames, fps;
 		private double fpsTime;
 
@@ -208,11 +210,14 @@ namespace monoSoltaRex.Screens {
 				// Shift is followed through the events themselves, which may all arrive in one frame.
 				if (e.vk == WindowsVirtualKey.LeftShift || e.vk == WindowsVirtualKey.RightShift)
 					shiftDown = e.isDown;
-				if (shiftDown && (e.vk == WindowsVirtualKey.F8 || e.vk == WindowsVirtualKey.F9 || e.vk == WindowsVirtualKey.F10)) {
-					if (e.isDown)
-						hotKey(e.vk);
+				bool hot = e.vk == WindowsVirtualKey.F8 || e.vk == WindowsVirtualKey.F9 || e.vk == WindowsVirtualKey.F10;
+				if (hot && e.isDown && shiftDown) {
+					hotKeysDown.Add(e.vk);
+					hotKey(e.vk);
 					continue;
 				}
+				if (hot && !e.isDown && hotKeysDown.Remove(e.vk))
+					continue;
 				if (menuActivated) {
 					if (e.isDown)
 						menu.KeyPressed((Keys)(int)e.vk);
@@ -283,7 +288,7 @@ namespace monoSoltaRex.Screens {
 				string help = Strings.notif_shiftF9_show_menu + "\n" + Strings.uihelp_ShiftF8 + "\n" + Strings.uihelp_ShiftF9 + "\n"
 					+ Strings.uihelp_ShiftF10 + "\n" + Strings.uihelp_KeyPresses;
 				spriteBatch.Draw(monoSoltaRex.BlackTex, new Rectangle(20, screen.Height - 150, screen.Width - 40, 130), Color.White * 0.7f);
-				FormScreen.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, help, new Vector2(30, screen.Height - 145), screen.Width - 60, Color.White);
+				WidgetsLayer.drawWrapped(spriteBatch, monoSoltaRex.FontHelpText, help, new Vector2(30, screen.Height - 145), screen.Width - 60, Color.White);
 			}
 			if (menuActivated)
 				menu.Draw(spriteBatch, gameTime);

@@ -19,8 +19,7 @@ namespace monoSoltaRex.gui {
 		}
 
 		public override void Draw(SpriteBatch pSpriteBatch, GameTime gameTime) {
-			if (!string.IsNullOrEmpty(text))
-				pSpriteBatch.DrawString(font ?? monoSoltaRex.FontInput, text, new Vector2(rectangle.X, rectangle.Y), color);
+			WidgetsLayer.drawWrapped(pSpriteBatch, font ?? monoSoltaRex.FontInput, text, new Vector2(rectangle.X, rectangle.Y), rectangle.Width, color);
 		}
 
 		public override void OnCharEntered(char c) {

@@ -109,5 +109,29 @@ namespace monoSoltaRex.gui {
 			r.Inflate(-1, -1);
 			spriteBatch.Draw(monoSoltaRex.WhiteTex, r, fill);
 		}
+
+		/// <summary>
+		/// Draws text broken into lines no wider than width; returns the y below it.
+		/// </summary>
+		public static float drawWrapped(SpriteBatch spriteBatch, SpriteFont font, string text, Vector2 at, int width, Color color) {
+			if (String.IsNullOrEmpty(text))
+				return at.Y;
+			foreach (string paragraph in text.Split('\n')) {
+				string line = "";
+				foreach (string word in paragraph.Split(' ')) {
+					string longer = line.Length == 0 ? word : line + " " + word;
+					if (line.Length > 0 && font.MeasureString(longer).X > width) {
+						spriteBatch.DrawString(font, line, at, color);
+						at.Y += font.LineSpacing;
+						line = word;
+					}
+					else
+						line = longer;
+				}
+				spriteBatch.DrawString(font, line, at, color);
+				at.Y += font.LineSpacing;
+			}
+			return at.Y;
+		}
 	}
 }
