@@ -1,0 +1,48 @@
+using System.IO;
+using Microsoft.Xna.Framework.Input;
+using monoSoltaRex.Screens;
+using monoSoltaRex.Viewer;
+using Xunit;
+using Strings = global::monoSoltaRex.Resources.Strings;
+
+namespace monoSoltaRex.Tests {
+	public class SpiceTests {
+		[Fact]
+		public void TheViewerShowsTheGuestAndSendsItKeys() {
+			TestGame.ConnectToGuest();
+			int w = 0, h = 0;
+			TestGame.UpdateUntil(() => { w = h = 0; return SpiceGlue.SpiceGlibGlueUpdateDisplayData(new int[0], ref w, ref h) == 2; });
+			Assert.Equal(new[] { 720, 400 }, new[] { w, h });
+			SpiceGlue.SpiceKeyEvent(1, WindowsVirtualKey.Q.ToScancode());
+			SpiceGlue.SpiceKeyEvent(0, WindowsVirtualKey.Q.ToScancode());
+			TestGame.UpdateUntil(() => File.ReadAllText(TestGame.GuestTrace).Contains("key qcode q, down 0"));
+			TestGame.Disconnect();
+		}
+
+		[Fact]
+		public void AWrongPasswordShowsAnError() {
+			TestGame.Instance.configureGuestConnection(new SpiceConnectionParameters("127.0.0.1", TestGame.Guest.ToString(), "wrong", null));
+			TestGame.Instance.goToScreenState(monoSoltaRex.ScreenState.connectingGuest);
+			ConnectingGuestScreen screen = TestGame.Field<ConnectingGuestScreen>("connectingGuestScreen");
+			TestGame.UpdateUntil(() => screen.errorMessage != "");
+			Assert.Equal(Strings.Error_connecting_server, screen.errorMessage);
+			TestGame.Disconnect();
+		}
+
+		[Theory]
+		[InlineData(Keys.A, 0x1E)]
+		[InlineData(Keys.Z, 0x2C)]
+		[InlineData(Keys.D1, 0x02)]
+		[InlineData(Keys.D0, 0x0B)]
+		[InlineData(Keys.NumPad0, 0x52)]
+		[InlineData(Keys.F10, 0x44)]
+		[InlineData(Keys.F11, 0x57)]
+		[InlineData(Keys.RightControl, 0x11D)]
+		[InlineData(Keys.Delete, 0x153)]
+		[InlineData(Keys.OemQuotes, 0x28)]
+		[InlineData(Keys.Pause, 0)]
+		public void KeysBecomeXtScancodes(Keys key, int scancode) {
+			Assert.Equal(scancode, ((WindowsVirtualKey)(int)key).ToScancode());
+		}
+	}
+}
