@@ -74,7 +74,7 @@ namespace monoSoltaRex.Tests {
 				OnGameThread(() => update.Invoke(Instance, new object[] { t }));
 				Thread.Sleep(20);
 			}
-			Assert.True(done());
+			Assert.True(done(), "still at " + State);
 		}
 
 		/// <summary>
@@ -87,9 +87,20 @@ namespace monoSoltaRex.Tests {
 					guest = Process.Start("qemu-system-x86_64", "-display none -vga qxl -m 64 -no-user-config -spice port=" + GuestPort
 						+ ",addr=127.0.0.1,password=secret -d trace:input_event_key_qcode -D " + GuestTrace);
 					AppDomain.CurrentDomain.ProcessExit += (s, e) => guest.Kill();
-					Thread.Sleep(1500);
+					for (int i = 0; i < 100 && !listening(); i++)
+						Thread.Sleep(100);
 				}
 				return GuestPort;
+			}
+		}
+
+		static bool listening() {
+			try {
+				using (new System.Net.Sockets.TcpClient("127.0.0.1", GuestPort))
+					return true;
+			}
+			catch (System.Net.Sockets.SocketException) {
+				return false;
 			}
 		}
 
