@@ -27,6 +27,7 @@ namespace monoSoltaRex.Tests {
 				+ "{'id': '7', 'name': 'Office', 'protocol': 'spice', 'users': ['alice'], 'bootSeconds': 1, 'host': '127.0.0.1', 'port': '"
 				+ TestGame.Guest + "', 'password': 'secret', 'restrictions': {'disableUSB': true}},"
 				+ "{'id': '8', 'name': 'Old', 'protocol': 'rdp', 'users': ['alice'], 'bootSeconds': 0, 'restrictions': {}}]}");
+			TestGame.Disconnect();
 			TestGame.Instance.setProgramMode(ProgramModeType.soltaRex);
 			TestGame.Instance.goToScreenState(State.connectingManager);
 			TestGame.UpdateUntil(() => TestGame.State == State.userAuthentication);

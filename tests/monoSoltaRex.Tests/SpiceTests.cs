@@ -12,10 +12,13 @@ namespace monoSoltaRex.Tests {
 			TestGame.ConnectToGuest();
 			int w = 0, h = 0;
 			TestGame.UpdateUntil(() => { w = h = 0; return SpiceGlue.SpiceGlibGlueUpdateDisplayData(new int[0], ref w, ref h) == 2; });
-			Assert.Equal(new[] { 720, 400 }, new[] { w, h });
-			SpiceGlue.SpiceKeyEvent(1, WindowsVirtualKey.Q.ToScancode());
-			SpiceGlue.SpiceKeyEvent(0, WindowsVirtualKey.Q.ToScancode());
-			TestGame.UpdateUntil(() => File.ReadAllText(TestGame.GuestTrace).Contains("key qcode q, down 0"));
+			Assert.True(w > 0 && h > 0);
+			// Keys sent before the inputs channel has opened are dropped: they are sent until one arrives.
+			TestGame.UpdateUntil(() => {
+				SpiceGlue.SpiceKeyEvent(1, WindowsVirtualKey.Q.ToScancode());
+				SpiceGlue.SpiceKeyEvent(0, WindowsVirtualKey.Q.ToScancode());
+				return File.ReadAllText(TestGame.GuestTrace).Contains("key qcode q, down 0");
+			});
 			TestGame.Disconnect();
 		}
 

@@ -68,13 +68,14 @@ namespace monoSoltaRex.Tests {
 		/// </summary>
 		public static void UpdateUntil(Func<bool> done) {
 			MethodInfo update = typeof(monoSoltaRex).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance);
-			for (int i = 0; i < 1000 && !done(); i++) {
+			bool finished = false;
+			for (int i = 0; i < 1000 && !(finished = done()); i++) {
 				seconds += 0.02;
 				GameTime t = new GameTime(TimeSpan.FromSeconds(seconds), TimeSpan.FromSeconds(0.02));
 				OnGameThread(() => update.Invoke(Instance, new object[] { t }));
 				Thread.Sleep(20);
 			}
-			Assert.True(done(), "still at " + State);
+			Assert.True(finished, "still at " + State + " " + Field<Screens.ConnectingGuestScreen>("connectingGuestScreen").errorMessage);
 		}
 
 		/// <summary>
@@ -108,12 +109,27 @@ namespace monoSoltaRex.Tests {
 		/// Connects the game to the guest through its own screens, up to the viewer.
 		/// </summary>
 		public static void ConnectToGuest() {
+			Disconnect();
 			Instance.configureGuestConnection(new SpiceConnectionParameters("127.0.0.1", Guest.ToString(), "secret", null));
 			Instance.goToScreenState(monoSoltaRex.ScreenState.connectingGuest);
 			UpdateUntil(() => State == monoSoltaRex.ScreenState.main);
+			settle();
+		}
+
+		/// <summary>
+		/// qemu's SPICE server crashes when a client leaves while its channels are still being
+		/// set up, so a connection is given its display and a moment first.
+		/// </summary>
+		static void settle() {
+			int w = 0, h = 0;
+			if (SpiceGlue.SpiceGlibGlue_isConnected() == 1) {
+				UpdateUntil(() => { w = h = 0; return SpiceGlue.SpiceGlibGlueUpdateDisplayData(new int[0], ref w, ref h) == 2; });
+				Thread.Sleep(1000);
+			}
 		}
 
 		public static void Disconnect() {
+			settle();
 			SpiceGlue.SpiceGlibGlue_Disconnect();
 			Instance.goToScreenState(monoSoltaRex.ScreenState.configuration);
 			// The glue's main loop ends on its own thread before the next connection can start.
