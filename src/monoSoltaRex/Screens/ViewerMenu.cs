@@ -61,7 +61,7 @@ namespace monoSoltaRex.Screens {
 				if (name.Length == 0)
 					break;
 				printers++;
-				CheckBox c = new CheckBox(layer, name) { isChecked = isShared != 0 };
+				CheckBox c = new CheckBox(layer, name) { isChecked = isShared != 0, color = Color.White };
 				c.onChanged = () => setPrinterShared(c.text, c.isChecked);
 				add(c, 26);
 			}
@@ -77,7 +77,7 @@ namespace monoSoltaRex.Screens {
 					if (dev.devHandler == IntPtr.Zero)
 						break;
 					devices++;
-					CheckBox c = new CheckBox(layer, dev.name + " [" + dev.id + "]" + (dev.isOpPending ? " ..." : "")) { isChecked = dev.isShared, isEnabled = dev.isEnabled && !dev.isOpPending };
+					CheckBox c = new CheckBox(layer, dev.name + " [" + dev.id + "]" + (dev.isOpPending ? " ..." : "")) { isChecked = dev.isShared, isEnabled = dev.isEnabled && !dev.isOpPending, color = Color.White };
 					IntPtr handler = dev.devHandler;
 					c.onChanged = () => { if (c.isChecked) SpiceGlue.ShareUsbDevice(handler); else SpiceGlue.UnshareUsbDevice(handler); build(); };
 					add(c, 26);

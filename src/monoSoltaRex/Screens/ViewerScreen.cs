@@ -58,16 +58,23 @@ namespace monoSoltaRex.Screens {
 			game.Window.KeyUp += (s, e) => keyEvents.Enqueue(new WindowsVKEvent { vk = (WindowsVirtualKey)(int)e.Key, isDown = false });
 			game.Activated += (s, e) => SpiceGlue.SpiceGlibGlueOnGainFocus();
 			game.Deactivated += (s, e) => SpiceGlue.SpiceGlibGlueOnLoseFocus();
-			if (isFullScreen)
-				setFullScreen(true);
 		}
 
 		public void LoadContent(ContentManager content) {
 		}
 
+		/// <summary>
+		/// Called before the game runs: full screen is then taken when the device is made.
+		/// </summary>
 		public void configureScreen(bool pIsFullscreen, bool pShowFPS) {
 			isFullScreen = pIsFullscreen;
 			showFps = pShowFPS;
+			if (pIsFullscreen) {
+				DisplayMode mode = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
+				game.graphics.PreferredBackBufferWidth = mode.Width;
+				game.graphics.PreferredBackBufferHeight = mode.Height;
+				game.graphics.IsFullScreen = true;
+			}
 		}
 
 		/// <summary>

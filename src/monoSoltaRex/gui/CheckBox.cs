@@ -10,6 +10,7 @@ namespace monoSoltaRex.gui {
 	public class CheckBox : Widget, IClickable {
 		public string text;
 		public bool isChecked;
+		public Color color = Color.Black;
 		public Action onChanged;
 
 		public CheckBox(WidgetsLayer wl, string text) : base(wl) {
@@ -37,7 +38,7 @@ namespace monoSoltaRex.gui {
 				box.Inflate(-5, -5);
 				pSpriteBatch.Draw(monoSoltaRex.WhiteTex, box, Color.RoyalBlue);
 			}
-			pSpriteBatch.DrawString(monoSoltaRex.FontInput, text, new Vector2(rectangle.X + 26, rectangle.Y + 2), Color.Black);
+			pSpriteBatch.DrawString(monoSoltaRex.FontInput, text, new Vector2(rectangle.X + 26, rectangle.Y + 2), isEnabled ? color : Color.Gray);
 		}
 	}
 }
