@@ -15,10 +15,9 @@ namespace ManagerStandIn {
 	public static class Manager {
 		public static void Main(string[] args) {
 			string data = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "desktops.json");
-			HttpListener listener = Start(int.Parse(args[0]), data);
+			Start(int.Parse(args[0]), data);
 			Console.WriteLine("manager stand-in on http://127.0.0.1:{0}/ with {1}", args[0], data);
-			Console.ReadLine();
-			listener.Stop();
+			System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
 		}
 
 		/// <summary>

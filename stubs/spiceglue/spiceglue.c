@@ -89,6 +89,15 @@ static void run_in_loop(GSourceFunc fn, gpointer data) {
 	g_mutex_unlock(&lock);
 }
 
+/* Reads a value that the main loop thread writes. */
+static int read_locked(const int *v) {
+	int value;
+	g_mutex_lock(&lock);
+	value = *v;
+	g_mutex_unlock(&lock);
+	return value;
+}
+
 static void set_state(int s) {
 	g_mutex_lock(&lock);
 	state = s;
@@ -295,11 +304,7 @@ EXPORT void SpiceGlibGlue_MainLoop(void) {
 }
 
 EXPORT short SpiceGlibGlue_isConnected(void) {
-	short s;
-	g_mutex_lock(&lock);
-	s = state;
-	g_mutex_unlock(&lock);
-	return s;
+	return read_locked(&state);
 }
 
 static gboolean do_disconnect(gpointer data) {
@@ -630,11 +635,7 @@ EXPORT SpiceUsbDevice *SpiceGlibGlue_GetNextUsbDevice(char *devName, char *devId
 }
 
 EXPORT int SpiceGlibGlue_isUsbDeviceListChanged(void) {
-	int changed;
-	g_mutex_lock(&lock);
-	changed = usb_list_changed;
-	g_mutex_unlock(&lock);
-	return changed;
+	return read_locked(&usb_list_changed);
 }
 
 static void usb_done(GObject *source, GAsyncResult *res, gpointer dev) {
@@ -680,11 +681,7 @@ EXPORT void SpiceGlibGlue_UnshareUsbDevice(SpiceUsbDevice *dev) {
 }
 
 EXPORT int SpiceGlibGlue_isUsbErrMsgChanged(void) {
-	int changed;
-	g_mutex_lock(&lock);
-	changed = usb_err_changed;
-	g_mutex_unlock(&lock);
-	return changed;
+	return read_locked(&usb_err_changed);
 }
 
 EXPORT void SpiceGlibGlue_GetUsbErrMsg(char *errMsg) {
