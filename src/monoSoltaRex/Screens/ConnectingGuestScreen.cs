@@ -38,10 +38,10 @@ namespace monoSoltaRex.Screens {
 		}
 
 		/// <summary>
-		/// The message for a connection state of the glue: -1 closed, -2 lost, -3 failed.
+		/// The message for an ended connection state of the glue: -1 closed, -2 lost, -3 failed.
 		/// </summary>
 		internal static string stateMessage(short state) {
-			return state == -1 ? Strings.err_Connection_closed : state == -2 ? Strings.err_Connection_lost : Strings.Error_connecting_server;
+			return state == -2 ? Strings.err_Connection_lost : state == -3 ? Strings.Error_connecting_server : Strings.err_Connection_closed;
 		}
 
 		public override void Update(GameTime gameTime) {

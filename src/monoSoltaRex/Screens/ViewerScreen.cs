@@ -147,7 +147,7 @@ namespace monoSoltaRex.Screens {
 			}
 			short state = SpiceGlue.SpiceGlibGlue_isConnected();
 			if (state != 1) {
-				endConnection(state == -2 ? Strings.err_Connection_lost : Strings.err_Connection_closed, gameTime);
+				endConnection(ConnectingGuestScreen.stateMessage(state), gameTime);
 				return;
 			}
 			idlePhase = InactivityController.check(DateTime.UtcNow, Global.maxIdleSeconds, Global.idleFadedSeconds, Global.idleFullySeconds, out idleOpacity);
