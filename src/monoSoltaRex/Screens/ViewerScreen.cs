@@ -69,12 +69,8 @@ namespace monoSoltaRex.Screens {
 		public void configureScreen(bool pIsFullscreen, bool pShowFPS) {
 			isFullScreen = pIsFullscreen;
 			showFps = pShowFPS;
-			if (pIsFullscreen) {
-				DisplayMode mode = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
-				game.graphics.PreferredBackBufferWidth = mode.Width;
-				game.graphics.PreferredBackBufferHeight = mode.Height;
-				game.graphics.IsFullScreen = true;
-			}
+			if (pIsFullscreen)
+				preferFullScreen(true);
 		}
 
 		/// <summary>
@@ -89,14 +85,22 @@ namespace monoSoltaRex.Screens {
 			get { return isFullScreen; }
 		}
 
-		public void setFullScreen(bool pIsFullscreen) {
-			isFullScreen = pIsFullscreen;
+		/// <summary>
+		/// The display's size in full screen, else the 800x600 window; taken at the next ApplyChanges
+		/// or when the device is made.
+		/// </summary>
+		private void preferFullScreen(bool pIsFullscreen) {
 			GraphicsDeviceManager g = game.graphics;
 			DisplayMode mode = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
 			g.PreferredBackBufferWidth = pIsFullscreen ? mode.Width : 800;
 			g.PreferredBackBufferHeight = pIsFullscreen ? mode.Height : 600;
 			g.IsFullScreen = pIsFullscreen;
-			g.ApplyChanges();
+		}
+
+		public void setFullScreen(bool pIsFullscreen) {
+			isFullScreen = pIsFullscreen;
+			preferFullScreen(pIsFullscreen);
+			game.graphics.ApplyChanges();
 		}
 
 		public void SetTitle(string value) {
