@@ -98,11 +98,11 @@ namespace monoSoltaRex {
         public monoSoltaRex() {
             try
             {
-                // Probe device built only to see whether hardware acceleration works; it is never
-                // kept or disposed. If creation throws, the driver type is switched before the
+                // Probe device built only to see whether hardware acceleration works; it is
+                // disposed at once. If creation throws, the driver type is switched before the
                 // real GraphicsDeviceManager exists, so the game's device uses the software
                 // renderer.
-                GraphicsDevice testDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, GraphicsProfile.Reach, new PresentationParameters());
+                using (GraphicsDevice testDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, GraphicsProfile.Reach, new PresentationParameters())) { }
             }
             catch (Exception ex)
             {
@@ -113,7 +113,7 @@ namespace monoSoltaRex {
                 GraphicsAdapter.UseDriverType = GraphicsAdapter.DriverType.FastSoftware;
                 try
                 {
-                    GraphicsDevice testDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, GraphicsProfile.Reach, new PresentationParameters());
+                    using (GraphicsDevice testDevice = new GraphicsDevice(GraphicsAdapter.DefaultAdapter, GraphicsProfile.Reach, new PresentationParameters())) { }
                 }
                 catch (Exception ex2)
                 {
@@ -447,11 +447,11 @@ namespace monoSoltaRex {
             switch (newState) {
                 case ScreenState.closed:
                     // With a WinForms message loop running, exit through it; otherwise the process
-                    // is ended with exit code 1.
+                    // is ended with exit code 0, as this is a normal close.
                     if (System.Windows.Forms.Application.MessageLoop)
                         System.Windows.Forms.Application.Exit();
                     else
-                        System.Environment.Exit(1);
+                        System.Environment.Exit(0);
                     break;
                 case ScreenState.connectingGuest:
                     connectingGuestScreen.enterScreen();

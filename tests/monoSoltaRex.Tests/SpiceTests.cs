@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Microsoft.Xna.Framework.Input;
 using monoSoltaRex.Screens;
@@ -30,6 +31,19 @@ namespace monoSoltaRex.Tests {
 			TestGame.UpdateUntil(() => screen.errorMessage != "");
 			Assert.Equal(Strings.Error_connecting_server, screen.errorMessage);
 			TestGame.Disconnect();
+		}
+
+		[Fact]
+		public void AnIdleSessionClosesTheProgramWithItsSettingsSavedAndExitCodeZero() {
+			string config = Path.Combine(TestGame.Folder, "idle");
+			ProcessStartInfo start = new ProcessStartInfo(Path.Combine(System.AppContext.BaseDirectory, "monoSoltaRex"), "-host=127.0.0.1 -port="
+				+ TestGame.Guest + " -password=secret -maxIdleSeconds=4 -ShowIdleMessageFadedSeconds=1 -ShowIdleMessageFullySeconds=1");
+			start.Environment["XDG_CONFIG_HOME"] = config;
+			using (Process program = Process.Start(start)) {
+				Assert.True(program.WaitForExit(60000));
+				Assert.Equal(0, program.ExitCode);
+			}
+			Assert.True(File.Exists(Path.Combine(config, "monoSoltaRex", "settings.ini")));
 		}
 
 		[Theory]
