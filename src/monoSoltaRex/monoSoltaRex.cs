@@ -145,16 +145,16 @@ namespace monoSoltaRex {
         /// <summary>
         /// Configures the viewer screen
         /// </summary>
-        public void configureViewer(bool pIisFullscreen, bool pShowFPS, DesktopSecurityConfiguration secConf) {
-            viewerScreen.configureScreen(pIisFullscreen, pShowFPS);
+        public void configureViewer(bool pIsFullscreen, bool pShowFPS, DesktopSecurityConfiguration secConf) {
+            viewerScreen.configureScreen(pIsFullscreen, pShowFPS);
             viewerScreen.configureRestrictions(secConf);
         }
 
         /// <summary>
         /// Use this for toggling fullscreen mode
         /// </summary>
-        public void setFullScreen(bool pIisFullscreen) {
-            viewerScreen.setFullScreen(pIisFullscreen);
+        public void setFullScreen(bool pIsFullscreen) {
+            viewerScreen.setFullScreen(pIsFullscreen);
         }
 
         /// <summary>
