@@ -59,7 +59,7 @@ namespace monoSoltaRex.Tests {
 		[InlineData(Keys.OemQuotes, 0x28)]
 		[InlineData(Keys.Pause, 0)]
 		public void KeysBecomeXtScancodes(Keys key, int scancode) {
-			Assert.Equal(scancode, ((WindowsVirtualKey)(int)key).ToScancode());
+			Assert.Equal(scancode, ((WindowsVirtualKey)key).ToScancode());
 		}
 	}
 }

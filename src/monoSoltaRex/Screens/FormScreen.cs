@@ -74,7 +74,7 @@ namespace monoSoltaRex.Screens {
 		internal static string errorText(Exception e) {
 			if (e is UnauthorizedAccessException)
 				return Strings.err_requesting_desktop_list_unauth;
-			if ((e is HttpRequestException && ((HttpRequestException)e).StatusCode == null) || e is TaskCanceledException)
+			if ((e is HttpRequestException h && h.StatusCode == null) || e is TaskCanceledException)
 				return Strings.Error_connecting_server;
 			return String.Format(Strings.err_requesting_manager, e.Message);
 		}

@@ -54,8 +54,8 @@ namespace monoSoltaRex.Screens {
 		}
 
 		public void Initialize() {
-			game.Window.KeyDown += (s, e) => keyEvents.Enqueue(new WindowsVKEvent { vk = (WindowsVirtualKey)(int)e.Key, isDown = true });
-			game.Window.KeyUp += (s, e) => keyEvents.Enqueue(new WindowsVKEvent { vk = (WindowsVirtualKey)(int)e.Key, isDown = false });
+			game.Window.KeyDown += (s, e) => keyEvents.Enqueue(new WindowsVKEvent { vk = (WindowsVirtualKey)e.Key, isDown = true });
+			game.Window.KeyUp += (s, e) => keyEvents.Enqueue(new WindowsVKEvent { vk = (WindowsVirtualKey)e.Key, isDown = false });
 			game.Activated += (s, e) => SpiceGlue.SpiceGlibGlueOnGainFocus();
 			game.Deactivated += (s, e) => SpiceGlue.SpiceGlibGlueOnLoseFocus();
 		}
@@ -231,7 +231,7 @@ namespace monoSoltaRex.Screens {
 					continue;
 				if (menuActivated) {
 					if (e.isDown)
-						menu.KeyPressed((Keys)(int)e.vk);
+						menu.KeyPressed((Keys)e.vk);
 					continue;
 				}
 				int scancode = e.vk.ToScancode();

@@ -83,8 +83,8 @@ namespace monoSoltaRex.gui {
 					if (!canFocus(w) || !w.rectangle.Contains(mouse.Position))
 						continue;
 					FocusedWidget = w;
-					if (w is IClickable)
-						((IClickable)w).OnClick(mouse.Position);
+					if (w is IClickable clickable)
+						clickable.OnClick(mouse.Position);
 					break;
 				}
 			}
