@@ -24,11 +24,10 @@ namespace monoSoltaRex.Screens {
 			title = Strings.msg_connecting_desktop;
 			message = parameters.host + ":" + parameters.port;
 			connecting = true;
-			SpiceConnectionParameters p = parameters;
 			// Connect only starts the connection; the main loop thread carries it on.
-			short r = SpiceGlue.Connect(p.host, p.port, null, p.websocketPort, p.password, null, null, false);
+			short r = SpiceGlue.Connect(parameters.host, parameters.port, null, parameters.websocketPort, parameters.password, null, null, false);
 			if (r != 0) {
-				Program.log.ErrorFormat("SpiceGlue.Connect({0}:{1}) answered {2}", p.host, p.port, r);
+				Program.log.ErrorFormat("SpiceGlue.Connect({0}:{1}) answered {2}", parameters.host, parameters.port, r);
 				return;
 			}
 			Thread t = new Thread(SpiceGlue.MainLoop);

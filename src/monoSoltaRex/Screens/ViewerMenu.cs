@@ -78,8 +78,7 @@ namespace monoSoltaRex.Screens {
 						break;
 					devices++;
 					CheckBox c = new CheckBox(layer, dev.name + " [" + dev.id + "]" + (dev.isOpPending ? " ..." : "")) { isChecked = dev.isShared, isEnabled = dev.isEnabled && !dev.isOpPending, color = Color.White };
-					IntPtr handler = dev.devHandler;
-					c.onChanged = () => { if (c.isChecked) SpiceGlue.ShareUsbDevice(handler); else SpiceGlue.UnshareUsbDevice(handler); build(); };
+					c.onChanged = () => { if (c.isChecked) SpiceGlue.ShareUsbDevice(dev.devHandler); else SpiceGlue.UnshareUsbDevice(dev.devHandler); build(); };
 					add(c, 26);
 				}
 				if (devices == 0)
